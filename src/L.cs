@@ -51,6 +51,7 @@ namespace Renremex
         /// loop.
         /// </summary>
         static bool applying;
+        static bool refreshingGrid;
         /// <summary>
         /// Starts as English. The static constructor runs no ApplyAll, so nothing is translated
         /// until a form is attached or the language changes.
@@ -982,7 +983,9 @@ namespace Renremex
         /// </summary>
         private static void ApplyPropertyGrid(PropertyGrid grid)
         {
-            if (grid.SelectedObject == null) return;
+            // Mono's PropertyGrid.Refresh sets SelectedObjects again, which raises
+            // SelectedObjectsChanged and would come back here without end.
+            if (grid.SelectedObject == null || refreshingGrid) return;
             Type type = grid.SelectedObject.GetType();
             // HashSet.Add returns false for a known type, so each type gets exactly one wrapping
             // provider. The existing provider is passed on as the parent, so attributes and
@@ -995,7 +998,9 @@ namespace Renremex
             // TypeDescriptor caches property descriptors per type. Without Refresh the grid would
             // keep showing labels in the old language.
             TypeDescriptor.Refresh(type);
-            grid.Refresh();
+            refreshingGrid = true;
+            try { grid.Refresh(); }
+            finally { refreshingGrid = false; }
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Renremex
         private static OcrResult Recognize(Bitmap image)
         {
             var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools", "ocr.ps1");
-            if (!File.Exists(script)) throw new InvalidOperationException("OCR-verktøyet mangler. Behold tools-mappen ved siden av Example Snipping tool.exe, eller bygg programmet på nytt.");
+            if (!File.Exists(script)) throw new InvalidOperationException("OCR-verktøyet mangler. Behold tools-mappen ved siden av RenvoRio Snipping tool.exe, eller bygg programmet på nytt.");
             string tempPath = Path.Combine(Path.GetTempPath(), "Renremex-ocr-" + Guid.NewGuid().ToString("N") + ".png");
             // The longer side is capped at 2500 pixels and smaller images are never enlarged. A
             // 5000×1000 image gives a scale of 0.5. Returned coordinates are divided by this scale

@@ -147,7 +147,7 @@ internal sealed class RecorderForm:Form
             main.Hide();await System.Threading.Tasks.Task.Delay(400);
             // A null bitmap means the selection was cancelled. The main window is shown again
             // before returning, and the finally block shows it once more.
-            if(choice==DialogResult.Yes){using(Bitmap selected=NativeCapture.SelectRegion(false)){if(selected==null){main.Show();return;}region=NativeCapture.LastSelectedBounds;}}
+            if(choice==DialogResult.Yes){using(Bitmap selected=NativeCapture.SelectRegion(false, null)){if(selected==null){main.Show();return;}region=NativeCapture.LastSelectedBounds;}}
             // The license state is taken once here. The limit and watermark stay fixed for the
             // whole recording even if the license changes later.
             startedLicensed=LicenseManager.IsLicensed;
