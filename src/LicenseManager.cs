@@ -89,10 +89,12 @@ namespace Renremex
                 float small = Math.Max(9, Math.Min(22, size.Height / 24f));
                 using (Font noteFont = new Font("Segoe UI", small, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (SolidBrush bar = new SolidBrush(Color.FromArgb(190, 16, 37, 58)))
+                using (SolidBrush white = new SolidBrush(Color.White))
                 {
+                    // Own brushes: the screen recorder draws this on its worker thread.
                     float height = small * 2;
                     g.FillRectangle(bar, 0, size.Height - height, size.Width, height);
-                    g.DrawString(note, noteFont, Brushes.White, small * .6f, size.Height - height + small / 2);
+                    g.DrawString(note, noteFont, white, small * .6f, size.Height - height + small / 2);
                 }
                 float diagonal = (float)Math.Sqrt((double)size.Width * size.Width + (double)size.Height * size.Height);
                 using (Font font = new Font("Segoe UI", Math.Max(12, Math.Min(size.Width, size.Height) / 7f), FontStyle.Bold, GraphicsUnit.Pixel))

@@ -87,6 +87,11 @@ namespace Renremex.Tests
                 Buttons(f).First(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save").PerformClick();
             };
         }
+        /// <summary>Notes a message box's caption and text ("caption: text") and presses one of its buttons.</summary>
+        public static Action<Form> Reply(List<string> log, string button = "OK")
+        {
+            return f => { FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic); log.Add(f.Text + ": " + (text == null ? "" : text.GetValue(f))); Click(button)(f); };
+        }
         static void Accept(Form f) { ((Button)f.AcceptButton).PerformClick(); }
         static IEnumerable<Button> Buttons(Control c) { return All<Button>(c); }
         public static IEnumerable<T> All<T>(Control c) where T : Control { foreach (Control child in c.Controls) { if (child is T) yield return (T)child; foreach (T inner in All<T>(child)) yield return inner; } }
