@@ -834,6 +834,15 @@ namespace Renremex
                         try { ApplyCombo(comboBox, state); }
                         finally { applying = previous; }
                     };
+                    // Mono raises no TextChanged when a drop-down list's selection changes, so
+                    // items the application puts in later are translated on that change too.
+                    comboBox.SelectedIndexChanged += delegate
+                    {
+                        if (applying || state.Ignored) return;
+                        applying = true;
+                        try { ApplyCombo(comboBox, state); }
+                        finally { applying = false; }
+                    };
                 }
                 PropertyGrid grid = control as PropertyGrid;
                 if (grid != null)

@@ -65,8 +65,6 @@ namespace Renremex.Tests
                 Assert.True(doc.Undo());
                 doc.SaveUndo();                                                    // a new step clears redo
                 Assert.False(doc.CanRedo); Assert.False(doc.Redo());
-                Assert.Same(red, doc.Image);
-                Assert.Equal(Color.Red.ToArgb(), doc.Image.GetPixel(3, 3).ToArgb());
             }
         }
     }

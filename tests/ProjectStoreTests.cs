@@ -46,6 +46,7 @@ namespace Renremex.Tests
                     for (int y = 0; y < a.Height; y++) for (int x = 0; x < a.Width; x++) Assert.Equal(a.GetPixel(x, y), b.GetPixel(x, y));
                 }
             }
+            File.Delete(path);
         }
 
         static object[] Marks(D p) { return (object[])p["Marks"]; }
@@ -79,7 +80,9 @@ namespace Renremex.Tests
                 Mark pen = loaded.Marks.Last();
                 Assert.Equal(new object[] { 60f, 6f, 0, "" }, new object[] { pen.Stroke, pen.FontSize, pen.Points.Count, pen.Text });
             }
-            using (SnipDocument loaded = ProjectStore.Load(Project(p => p["Marks"] = null))) Assert.Empty(loaded.Marks);
+            File.Delete(path); path = Project(p => p["Marks"] = null);
+            using (SnipDocument loaded = ProjectStore.Load(path)) Assert.Empty(loaded.Marks);
+            File.Delete(path);
         }
 
         [Fact]
@@ -113,8 +116,8 @@ namespace Renremex.Tests
 
             string huge = Fresh("huge.klipp");
             using (var stream = File.Create(huge)) stream.SetLength(256L * 1024 * 1024 + 1);
-            try { Assert.Equal("Prosjektfilen er for stor (maksimalt 256 MB).", Assert.Throws<InvalidDataException>(() => ProjectStore.Load(huge)).Message); }
-            finally { File.Delete(huge); }
+            Assert.Equal("Prosjektfilen er for stor (maksimalt 256 MB).", Assert.Throws<InvalidDataException>(() => ProjectStore.Load(huge)).Message);
+            File.Delete(huge);
         }
 
         [Fact]

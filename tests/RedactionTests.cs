@@ -59,8 +59,7 @@ namespace Renremex.Tests
         [Fact]
         public void TouchingBoxesAreMergedUntilNoneTouch()
         {
-            // a@b.no is stored first, c@d.no second; the phone touches only the first, and the
-            // union of those two reaches the second.
+            // The phone touches only a@b.no (stored first); their union reaches c@d.no (stored second).
             var words = new[] { W("a@b.no", 0, 0, 50), W("12345678", 45, 15, 40), W("c@d.no", 0, 25, 30) };
             Assert.Equal(new[] { new RectangleF(0, 0, 85, 45) }, Find(words));
         }

@@ -38,6 +38,14 @@ namespace Renremex.Tests
                     Assert.True(editor.Doc.Width >= review.Review.Bounds.Right + 32, "the picture grew to hold the box");
                     Assert.Same(review, canvas.Selected);
 
+                    // Dragging the selected point's comment box moves the box and the connector's end, in one undo step.
+                    z = canvas.Zoom; float boxX = review.Review.BoxX, boxY = review.Review.BoxY; PointF start = review.Points[0];
+                    Ui.Drag(canvas, (boxX + 200) * z, (boxY + 50) * z, (boxX + 230) * z, (boxY + 90) * z);
+                    Assert.InRange(review.Review.BoxX - boxX, 28, 32); Assert.InRange(review.Review.BoxY - boxY, 38, 42);
+                    Assert.Equal(review.Review.BoxX, review.Points.Last().X); Assert.Equal(start, review.Points[0]);
+                    Ui.Get<Button>(editor.Form, "undo").PerformClick(); review = Reviews(editor).Single();
+                    Assert.Equal(boxX, review.Review.BoxX);
+
                     Ui.Answer(Fill("Sum", 4, false, "Save changes"));
                     Ui.Mouse(canvas, "MouseDoubleClick", 150 * canvas.Zoom, 125 * canvas.Zoom);
                     review = Reviews(editor).Single();
