@@ -59,6 +59,9 @@ namespace Renremex.Tests
                     Mark magnifier = marks[7]; Assert.Equal(360, magnifier.W, 0); Assert.Equal(new PointF(110, 390), magnifier.Points[0]);
                     Assert.Equal(new RectangleF(20, 120, 180, 40), marks[2].TargetBounds);
                     Assert.Equal(canvas.MarkColor.ToArgb(), marks[0].ColorArgb);
+                    // Right-click with Select / move sets a selected callout's pointer and a magnifier's source.
+                    Tool(editor, "Select");
+                    foreach (Mark pointed in new[] { marks[10], magnifier }) { canvas.Selected = pointed; Ui.Mouse(canvas, "MouseDown", 700 * z, 450 * z, MouseButtons.Right); Assert.Equal(new PointF(700, 450), pointed.Points[0]); }
                 });
         }
 
@@ -115,7 +118,9 @@ namespace Renremex.Tests
                     Ui.Answer(Ui.Text("Second")); Ui.Mouse(canvas, "MouseDoubleClick", 305 * z, 205 * z);
                     Assert.Equal("Second", text.Text);
                     Ui.All<NumericUpDown>(editor.Form).First(n => n.Maximum == 30).Value = 9; Ui.All<CheckBox>(editor.Form).First(b => b.Text == "Filled shape").Checked = true;
-                    Assert.Equal(9, text.Stroke); Assert.True(text.Filled);
+                    Ui.All<NumericUpDown>(editor.Form).First(n => n.Maximum == 150).Value = 40;
+                    Ui.All<Button>(editor.Form).First(b => b.BackColor == Color.FromArgb(68, 119, 220)).PerformClick();
+                    Assert.Equal(new object[] { 9f, true, 40f, Color.FromArgb(68, 119, 220).ToArgb() }, new object[] { text.Stroke, text.Filled, text.FontSize, text.ColorArgb });
                     canvas.ChangeLayer(false); Assert.Same(text, editor.Doc.Marks[0]);
                     canvas.DeleteSelected(); Assert.Equal(new[] { frame }, editor.Doc.Marks);
                     Ui.Mouse(canvas, "MouseDown", 500 * z, 350 * z); Assert.Null(canvas.Selected);
