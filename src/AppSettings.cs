@@ -24,7 +24,7 @@ namespace Renremex
 
         public static AppSettings Current { get { if (current == null) current = Load(); return current; } }
 
-        public static string FilePath { get { return Path.Combine(Path.GetDirectoryName(ProjectStore.LibraryDirectory), "settings.json"); } }
+        static string FilePath { get { return Path.Combine(Path.GetDirectoryName(ProjectStore.LibraryDirectory), "settings.json"); } }
 
         static AppSettings Load()
         {
