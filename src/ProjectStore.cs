@@ -108,7 +108,8 @@ namespace Renremex
                 // refused without allocating its pixels.
                 SnipDocument.ValidateDimensions(src.Width, src.Height);
                 var copy = new Bitmap(src.Width, src.Height, PixelFormat.Format32bppArgb);
-                using (var g = Graphics.FromImage(copy)) g.DrawImageUnscaled(src, 0, 0);
+                // The destination rectangle copies pixel for pixel, whatever resolution the PNG stores.
+                using (var g = Graphics.FromImage(copy)) g.DrawImage(src, new Rectangle(0, 0, src.Width, src.Height));
                 return copy;
             }
         }
