@@ -61,7 +61,7 @@ namespace Renremex {
             DragDrop += (s, e) => { var files = (string[])e.Data.GetData(DataFormats.FileDrop); if (files.Length > 0) OpenPath(files[0]); };
             Shown += (s, arguments) => { if (!string.IsNullOrEmpty(initialPath) && System.IO.File.Exists(initialPath)) OpenPath(initialPath); else NewEmptyDocument(); if (!SetGlobalHotkey((Keys)AppSettings.Current.Hotkey, AppSettings.Current.Modifiers)) SetStatus("This shortcut is already in use. Choose another shortcut in Settings."); if (startInBackground) BeginInvoke(new Action(Hide)); };
             FormClosing += (s, e) => { if (captureBusy) e.Cancel = true; else { if (intervalTimer != null) EndInterval(); if (!SaveBeforeReplace()) e.Cancel = true; } };
-            FormClosed += (s, arguments) => { UnregisterHotKey(Handle, 1); if (doc != null) doc.Dispose(); if (tray != null) tray.Dispose(); };
+            FormClosed += (s, arguments) => { UnregisterHotKey(Handle, HotkeyId); if (doc != null) doc.Dispose(); if (tray != null) tray.Dispose(); };
             InitializeCommercialUi(background);
             Theme.ScaleForm(this);
             ResumeLayout(true);
@@ -145,7 +145,7 @@ namespace Renremex {
             toolTitle.Location=new Point(x,49); toolTitle.AutoSize=true; toolTitle.Font=Theme.Font(16,FontStyle.Bold); toolTitle.ForeColor=Theme.Ink; inspector.Controls.Add(toolTitle);
             toolHint.Location=new Point(x,88); toolHint.Size=new Size(221,70); toolHint.Font=Theme.Font(9); toolHint.ForeColor=Theme.Muted; inspector.Controls.Add(toolHint);
             AddLabel(inspector,"Farge",x,169);
-            Color[] colors = { Color.FromArgb(0,156,142), Color.FromArgb(236,84,75), Color.FromArgb(245,179,45), Color.FromArgb(68,119,220), Color.FromArgb(143,91,203), Color.FromArgb(28,38,54) };
+            Color[] colors = { Color.FromArgb(0,156,142), Color.FromArgb(236,84,75), Color.FromArgb(245,179,45), Color.FromArgb(68,119,220), Color.FromArgb(143,91,203), Theme.Ink };
             for(int i=0;i<colors.Length;i++) {
                 var c=colors[i];
                 var b=new Button { BackColor=c, FlatStyle=FlatStyle.Flat, Size=new Size(28,28), Location=new Point(x+i*34,194), Text="", AccessibleName="Farge "+c.Name };

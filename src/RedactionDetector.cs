@@ -27,9 +27,9 @@ namespace Renremex
     {
         private static readonly Regex Email = new Regex(
             @"(?<![\p{L}\p{N}_!#$%&'*+/=?^`{|}~.-])[\p{L}\p{N}_!#$%&'*+/=?^`{|}~-]+(?:\s*\.\s*[\p{L}\p{N}_!#$%&'*+/=?^`{|}~-]+)*\s*@\s*(?:[\p{L}\p{N}](?:[\p{L}\p{N}-]*[\p{L}\p{N}])?\s*\.\s*)+[\p{L}]{2,63}(?![\p{L}\p{N}_-])",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        private static readonly Regex Ip = new Regex(@"(?<![\p{L}\p{N}_])(?:\d{1,3}\s*\.\s*){3}\d{1,3}(?![\p{L}\p{N}_])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        private static readonly Regex Phone = new Regex(@"(?<![\p{L}\p{N}_])(?:\+\s*)?\d(?:[\s().-]*\d){7,14}(?![\p{L}\p{N}_])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            PatternOptions);
+        private static readonly Regex Ip = new Regex(@"(?<![\p{L}\p{N}_])(?:\d{1,3}\s*\.\s*){3}\d{1,3}(?![\p{L}\p{N}_])", PatternOptions);
+        private static readonly Regex Phone = new Regex(@"(?<![\p{L}\p{N}_])(?:\+\s*)?\d(?:[\s().-]*\d){7,14}(?![\p{L}\p{N}_])", PatternOptions);
         private const RegexOptions PatternOptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
         /// <summary>
