@@ -24,7 +24,7 @@ namespace Renremex
             Button copy = Theme.Button("Kopier maskin-ID", 160, (s, e) => Clipboard.SetText(LicenseManager.MachineId)); copy.Location = new Point(336, 161); Controls.Add(copy);
             AddLabel("Lisensnøkkel", 206);
             keyBox.SetBounds(26, 228, 470, 28); Controls.Add(keyBox);
-            activate = Theme.Button("Aktiver denne PC-en", 190, async (s, e) => await Activate(), true); activate.Location = new Point(26, 268); Controls.Add(activate);
+            activate = Theme.Button("Aktiver denne PC-en", 190, async (s, e) => await ActivateLicense(), true); activate.Location = new Point(26, 268); Controls.Add(activate);
             AddLabel("Lisensstatus", 318);
             status = Theme.Label("", 10, Theme.Ink); status.AutoSize = false; status.SetBounds(26, 340, 470, 48); Controls.Add(status);
             lease = Theme.Label("", 9, Theme.Muted); lease.AutoSize = false; lease.SetBounds(26, 390, 470, 40); Controls.Add(lease);
@@ -44,7 +44,7 @@ namespace Renremex
             lease.Text = LicenseManager.IsLicensed && LicenseManager.LeaseUntil.HasValue ? "Lisensen kontrolleres hver sjuende dag.\nFrakoblet tilgang til: " + LicenseManager.LeaseUntil.Value.ToString("dd.MM.yyyy HH:mm") : "";
         }
 
-        async Task Activate()
+        async Task ActivateLicense()
         {
             activate.Enabled = false; status.Text = "Kontakter aktiveringstjenesten ...";
             ActivationResult result = await LicenseManager.ActivateAsync(keyBox.Text);

@@ -74,7 +74,7 @@ namespace Renremex
         /// <summary>Drops a drag under way; a mark being moved goes back to where it was.</summary>
         public void CancelInteraction()
         {
-            if (mode == "move" && moved) Move(selected, -applied.X, -applied.Y);
+            if (mode == "move" && moved) MoveMark(selected, -applied.X, -applied.Y);
             else if (mode == "review" && moved) ReviewEditing.Drag(selected, original, handle, PointF.Empty, true);
             mode = null; preview = null; Capture = false; Invalidate();
         }
@@ -106,7 +106,7 @@ namespace Renremex
             PointF p = ToPicture(e.Location);
             if (!moved && Math.Abs(p.X - start.X) * Zoom < 3 && Math.Abs(p.Y - start.Y) * Zoom < 3) return;
             moved = true; last = p;
-            if (mode == "move") { Move(selected, p.X - start.X - applied.X, p.Y - start.Y - applied.Y); applied = new PointF(p.X - start.X, p.Y - start.Y); }
+            if (mode == "move") { MoveMark(selected, p.X - start.X - applied.X, p.Y - start.Y - applied.Y); applied = new PointF(p.X - start.X, p.Y - start.Y); }
             else if (mode == "review") { wholeGroup = (ModifierKeys & Keys.Alt) != 0; ReviewEditing.Drag(selected, original, handle, new PointF(p.X - start.X, p.Y - start.Y), wholeGroup); }
             else if (mode == "pen") preview.Points.Add(p);
             else preview = Tool == "Crop" || Tool == "Review" ? null : Shape(Tool, start, p);
@@ -122,7 +122,7 @@ namespace Renremex
             if (finished == "move")
             {
                 // The undo step must hold the mark where it was, so the move is taken back for it.
-                PointF delta = applied; Move(selected, -delta.X, -delta.Y); doc.SaveUndo(); Move(selected, delta.X, delta.Y); OnChanged();
+                PointF delta = applied; MoveMark(selected, -delta.X, -delta.Y); doc.SaveUndo(); MoveMark(selected, delta.X, delta.Y); OnChanged();
             }
             else if (finished == "review")
             {
@@ -202,7 +202,7 @@ namespace Renremex
         }
 
         /// <summary>Moves a mark; a callout's pointer and a magnifier's source stay where they point.</summary>
-        static void Move(Mark m, float dx, float dy)
+        static void MoveMark(Mark m, float dx, float dy)
         {
             if (m == null) return;
             if (m.Kind == "Callout" || m.Kind == "Magnify") { m.X += dx; m.Y += dy; } else ReviewLayout.Translate(m, dx, dy);
