@@ -27,7 +27,7 @@ namespace Renremex {
         string initialPath;
         Dictionary<string, Button> toolButtons = new Dictionary<string, Button>();
         System.Windows.Forms.Timer intervalTimer;
-        NotifyIcon tray;
+        NotifyIcon intervalTray;
         int intervalRemaining;
         Bitmap lastInterval;
         ComboBox pointPicker, pointPlacement;
@@ -61,7 +61,7 @@ namespace Renremex {
             DragDrop += (s, e) => { var files = (string[])e.Data.GetData(DataFormats.FileDrop); if (files.Length > 0) OpenPath(files[0]); };
             Shown += (s, arguments) => { if (!string.IsNullOrEmpty(initialPath) && System.IO.File.Exists(initialPath)) OpenPath(initialPath); else NewEmptyDocument(); if (!SetGlobalHotkey((Keys)AppSettings.Current.Hotkey, AppSettings.Current.Modifiers)) SetStatus("This shortcut is already in use. Choose another shortcut in Settings."); if (startInBackground) BeginInvoke(new Action(Hide)); };
             FormClosing += (s, e) => { if (captureBusy) e.Cancel = true; else { if (intervalTimer != null) EndInterval(); if (!SaveBeforeReplace()) e.Cancel = true; } };
-            FormClosed += (s, arguments) => { UnregisterHotKey(Handle, HotkeyId); if (doc != null) doc.Dispose(); if (tray != null) tray.Dispose(); };
+            FormClosed += (s, arguments) => { UnregisterHotKey(Handle, HotkeyId); if (doc != null) doc.Dispose(); if (intervalTray != null) intervalTray.Dispose(); };
             InitializeCommercialUi(background);
             Theme.ScaleForm(this);
             ResumeLayout(true);
@@ -283,10 +283,10 @@ namespace Renremex {
                 if(!redact) using(Form preview=new Form{Text="Gjenkjent tekst · kontroller resultatet",Size=new Size(720,540),StartPosition=FormStartPosition.CenterParent})
                 { var text=new TextBox{Multiline=true,ScrollBars=ScrollBars.Both,Dock=DockStyle.Fill,Font=Theme.Font(11),Text=result.Text}; var copy=Theme.Button("Kopier teksten",150,(s,e)=>Clipboard.SetText(text.Text.Length>0?text.Text:" ")); copy.Dock=DockStyle.Bottom; preview.Controls.Add(text);preview.Controls.Add(copy);preview.ShowDialog(this);}
                 else {
-                    var marks=RedactionDetector.FindSensitiveBounds(result.Words);
-                    if(marks.Count==0){SetStatus("Ingen e-postadresser, telefonnumre eller IP-adresser ble funnet. Skjul eventuelt manuelt.");return;}
-                    doc.SaveUndo(); foreach(var found in marks){var bounds=found;bounds.Inflate(4,3);doc.Marks.Add(new Mark{Kind="Redact",X=bounds.X,Y=bounds.Y,W=bounds.Width,H=bounds.Height,ColorArgb=Color.Black.ToArgb()});}
-                    MarkDirty(); SetStatus(marks.Count+" mulige opplysninger er skjult. Kontroller bildet og del PNG/PDF; .klipp beholder originalen.");
+                    var regions=RedactionDetector.FindSensitiveBounds(result.Words);
+                    if(regions.Count==0){SetStatus("Ingen e-postadresser, telefonnumre eller IP-adresser ble funnet. Skjul eventuelt manuelt.");return;}
+                    doc.SaveUndo(); foreach(var found in regions){var bounds=found;bounds.Inflate(4,3);doc.Marks.Add(new Mark{Kind="Redact",X=bounds.X,Y=bounds.Y,W=bounds.Width,H=bounds.Height,ColorArgb=Color.Black.ToArgb()});}
+                    MarkDirty(); SetStatus(regions.Count+" mulige opplysninger er skjult. Kontroller bildet og del PNG/PDF; .klipp beholder originalen.");
                 }
             } catch(Exception ex){ if(!IsDisposed) Error("Tekstgjenkjenning er ikke tilgjengelig",ex); }
             finally { ocrBusy=false; if(!IsDisposed) UseWaitCursor=false; }
@@ -300,12 +300,12 @@ namespace Renremex {
             if(n==null)return;
             intervalRemaining=Math.Min(n[1],500);
             intervalTimer=new System.Windows.Forms.Timer{Interval=n[0]*1000};
-            intervalTimer.Tick += (s,e)=>{ if(!LicenseManager.IsLicensed){EndInterval();return;} try { using(var image=NativeCapture.CaptureDesktop(cursorBox.Checked)) { var d=new SnipDocument(); d.SetImage(new Bitmap(image)); d.Title="Intervall "+DateTime.Now.ToString("dd.MM HH.mm.ss"); d.Tags="Intervall"; Directory.CreateDirectory(ProjectStore.LibraryDirectory); ProjectStore.Save(d,Path.Combine(ProjectStore.LibraryDirectory,d.Id+".klipp")); d.Dispose(); if(lastInterval!=null) lastInterval.Dispose(); lastInterval=new Bitmap(image);} intervalRemaining--; tray.Text="WELROFEN-Snipp · "+intervalRemaining+" bilder gjenstår"; if(intervalRemaining<=0) EndInterval(); }
+            intervalTimer.Tick += (s,e)=>{ if(!LicenseManager.IsLicensed){EndInterval();return;} try { using(var image=NativeCapture.CaptureDesktop(cursorBox.Checked)) { var d=new SnipDocument(); d.SetImage(new Bitmap(image)); d.Title="Intervall "+DateTime.Now.ToString("dd.MM HH.mm.ss"); d.Tags="Intervall"; Directory.CreateDirectory(ProjectStore.LibraryDirectory); ProjectStore.Save(d,Path.Combine(ProjectStore.LibraryDirectory,d.Id+".klipp")); d.Dispose(); if(lastInterval!=null) lastInterval.Dispose(); lastInterval=new Bitmap(image);} intervalRemaining--; intervalTray.Text="WELROFEN-Snipp · "+intervalRemaining+" bilder gjenstår"; if(intervalRemaining<=0) EndInterval(); }
                 catch(Exception ex){EndInterval();Error("Intervallfangsten stoppet",ex);} };
-            tray=new NotifyIcon{Icon=Icon,Visible=true,Text="WELROFEN-Snipp · intervallfangst"}; tray.DoubleClick += (s,e)=>EndInterval();
-            ContextMenuStrip menu=new ContextMenuStrip(); menu.Items.Add("Stopp intervallfangst",null,(s,e)=>EndInterval()); tray.ContextMenuStrip=menu; Hide(); intervalTimer.Start(); }
+            intervalTray=new NotifyIcon{Icon=Icon,Visible=true,Text="WELROFEN-Snipp · intervallfangst"}; intervalTray.DoubleClick += (s,e)=>EndInterval();
+            ContextMenuStrip menu=new ContextMenuStrip(); menu.Items.Add("Stopp intervallfangst",null,(s,e)=>EndInterval()); intervalTray.ContextMenuStrip=menu; Hide(); intervalTimer.Start(); }
         void EndInterval() {
-            if(intervalTimer!=null) { intervalTimer.Stop(); intervalTimer.Dispose(); intervalTimer=null; } if(tray!=null) { tray.Visible=false; tray.Dispose(); tray=null; } Show(); Activate();
+            if(intervalTimer!=null) { intervalTimer.Stop(); intervalTimer.Dispose(); intervalTimer=null; } if(intervalTray!=null) { intervalTray.Visible=false; intervalTray.Dispose(); intervalTray=null; } Show(); Activate();
             if(lastInterval!=null) { var d=new SnipDocument(); d.SetImage(lastInterval); lastInterval=null; d.Title="Siste intervallbilde"; SetDocument(d,false); }
             SetStatus("Intervallfangsten er avsluttet. Bildene ligger i biblioteket."); }
         void CreateGuide() {
@@ -524,16 +524,16 @@ namespace Renremex {
                     g.DrawString("© 2026 Nordhav Systems AS",f,Brushes.DimGray,42,932);
                 }
             }
-            SnipDocument doc=new SnipDocument(); doc.SetImage(image); doc.Title=L.T("Feature demonstration");
+            SnipDocument document=new SnipDocument(); document.SetImage(image); document.Title=L.T("Feature demonstration");
             string[] titles={L.T("Review a data field"),L.T("Move and resize"),L.T("Edit every point")};
             string[] notes={L.T("Draw a rectangle. Add a number, heading and comment."),L.T("Drag the box, numbered badges and corner handles independently."),L.T("Double-click to edit text, exact coordinates and connector bends.")};
             int[] rows={375,543,711};
             for(int i=0;i<3;i++) {
                 Mark mark=ReviewLayout.Create(new RectangleF(38,rows[i],970,51),(i+1).ToString(),titles[i],notes[i],ReviewColors[i],22,3,"right");
                 mark.Review.BoxW=450; mark.Review.BoxH=170; mark.Review.BadgeSize=38; ReviewLayout.FitComment(mark); ReviewLayout.PlaceComment(mark,"right");
-                ReviewLayout.TranslateComment(mark,1120-mark.Review.BoxX,240+i*230-mark.Review.BoxY);mark.Review.TargetBadgeX=23; doc.Marks.Add(mark);
+                ReviewLayout.TranslateComment(mark,1120-mark.Review.BoxX,240+i*230-mark.Review.BoxY);mark.Review.TargetBadgeX=23; document.Marks.Add(mark);
             }
-            SetDocument(doc,false); SetStatus("Demonstration is generated in memory. Demo exports always contain watermarks.");
+            SetDocument(document,false); SetStatus("Demonstration is generated in memory. Demo exports always contain watermarks.");
         }
         void InitializeLicenseRenewalUi() {
             if(licenseRenewalTimer!=null)return;

@@ -159,10 +159,10 @@ namespace Renremex
             for (int i = tokenStart; i < match.Index; i++) if (char.IsLetter(content[i]) || content[i] == '_') return false;
             for (int i = match.Index + match.Length; i < tokenEnd; i++) if (char.IsLetter(content[i]) || content[i] == '_') return false;
 
-            string digitsOnly = Regex.Replace(match.Value, @"\s", "");
+            string withoutSpaces = Regex.Replace(match.Value, @"\s", "");
             // A dotted four-group value is treated as IP-shaped even when the octets are over 255.
             // It is not reported as a phone number here.
-            if (Regex.IsMatch(digitsOnly, @"^\d{1,3}(?:\.\d{1,3}){3}$")) return false;
+            if (Regex.IsMatch(withoutSpaces, @"^\d{1,3}(?:\.\d{1,3}){3}$")) return false;
             // Date-like values are excluded only when the entire value is a
             // date.
             string wholeDate = Regex.Replace(match.Value.Trim(), @"\s+", " ");

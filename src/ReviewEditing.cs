@@ -118,12 +118,12 @@ namespace Renremex
                     pen.DashStyle = DashStyle.Dash;
                     DrawRectangle(graphics, pen, mark.TargetBounds);
                     DrawRectangle(graphics, pen, mark.Review.Bounds);
-                    var marks = Handles(mark);
+                    var handles = Handles(mark);
                     float size = 8f / zoom;
                     foreach (string prefix in new[] { "target-", "box-" })
                         foreach (string corner in Corners)
                         {
-                            PointF p = marks[prefix + corner]; var square = new RectangleF(p.X - size / 2, p.Y - size / 2, size, size);
+                            PointF p = handles[prefix + corner]; var square = new RectangleF(p.X - size / 2, p.Y - size / 2, size, size);
                             graphics.FillRectangle(brush, square); DrawRectangle(graphics, shapePen, square);
                         }
                     if (mark.Points != null) foreach (PointF p in mark.Points)
@@ -134,7 +134,7 @@ namespace Renremex
                         }
                     foreach (string name in new[] { "target-badge", "comment-badge" })
                     {
-                        PointF p = marks[name]; float radius = 3f / zoom;
+                        PointF p = handles[name]; float radius = 3f / zoom;
                         graphics.FillEllipse(brush, p.X - radius - 1 / zoom, p.Y - radius - 1 / zoom, (radius + 1 / zoom) * 2, (radius + 1 / zoom) * 2);
                         graphics.FillEllipse(controlBrush, p.X - radius, p.Y - radius, radius * 2, radius * 2);
                     }
