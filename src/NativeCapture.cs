@@ -255,7 +255,7 @@ namespace Renremex {
       Rectangle bounds = SystemInformation.VirtualScreen;
       // A fixed size must be at least one pixel and no larger than the virtual screen, or the
       // clamping in UpdateSelection would give a negative position.
-      if ((exactSize.HasValue && (exactSize.Value.Width < 1 || exactSize.Value.Height < 1 || exactSize.Value.Width > bounds.Width || exactSize.Value.Height > bounds.Height)))
+      if (exactSize.HasValue && (exactSize.Value.Width < 1 || exactSize.Value.Height < 1 || exactSize.Value.Width > bounds.Width || exactSize.Value.Height > bounds.Height))
         throw new ArgumentException("Utsnittet må være minst 1 × 1 piksel og passe innenfor skjermen.");
       // The frozen screenshot is both what the overlay shows and what gets cut, so the result
       // matches what the user saw while choosing.
